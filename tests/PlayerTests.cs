@@ -40,6 +40,7 @@ public class PlayerTests
         public void Write(string line) => Process.StandardInput.WriteLine(line);
         public bool Exited() => Read() == null && Process.WaitForExit(20000);
         public Page Attach(string panel = "") => new Page(port, Url + panel);
+        public Page Ready() { Read(); return Attach(); }
         public void Dispose() { if (!Process.HasExited) Process.Kill(); }
     }
 
@@ -74,6 +75,7 @@ public class PlayerTests
         public string Bounds(string type = "nativeBounds") { var b = Answer("{\"type\":\"" + type + "\"}"); return type == "nativeBounds" ? $"{b["x"]},{b["y"]} {b["width"]}x{b["height"]}" : $"{b["left"]},{b["top"]} {b["width"]}x{b["height"]}"; }
     }
 
+    private const string ShowPlaylist = "{\"type\":\"nativePlaylistLayout\",\"detached\":true,\"visible\":true,\"height\":464}";
     private static string Move(string type, int left, int top) => "{\"type\":\"" + type + "\",\"left\":" + left + ",\"top\":" + top + "}";
 
     [Fact]
@@ -111,15 +113,14 @@ public class PlayerTests
     public void RequestsGoToTheParentAndRepliesBackToTheAskingPage()
     {
         using var host = new Host();
-        host.Read();
-        var main = host.Attach();
+        var main = host.Ready();
         main.Send("{\"id\":\"a\",\"message\":{\"type\":\"library\",\"q\":\"x\"}}");
         var request = host.Read();
         Assert.Equal("{\"type\":\"request\",\"id\":" + request["id"] + ",\"body\":{\"type\":\"library\",\"q\":\"x\"}}", request.ToJsonString());
         host.Write("{\"id\":999,\"songs\":[0]}");
         host.Write("{\"id\":" + request["id"] + ",\"songs\":[1]}");
         Assert.Equal("{\"id\":\"a\",\"songs\":[1]}", main.Read().ToJsonString());
-        main.Answer("{\"type\":\"nativePlaylistLayout\",\"detached\":true,\"visible\":true,\"height\":464}");
+        main.Answer(ShowPlaylist);
         var playlist = host.Attach("&playlist=1");
         playlist.Send("{\"id\":\"b\",\"message\":{\"type\":\"library\"}}");
         request = host.Read();
@@ -132,8 +133,7 @@ public class PlayerTests
     public void WindowControlsMoveMinimiseAndClose()
     {
         using var host = new Host();
-        host.Read();
-        var main = host.Attach();
+        var main = host.Ready();
         Assert.Equal("{\"file\":true,\"popup\":true,\"playlist\":true,\"equalizer\":true,\"always\":true,\"bounds\":true,\"layout\":true}", main.Answer("{\"type\":\"nativeFeatures\"}").ToJsonString());
         Assert.Equal("Posición no válida.", main.Error(Move("nativeMove", 40000, 0)));
         main.Answer(Move("nativeMove", 40, 30));
@@ -157,8 +157,7 @@ public class PlayerTests
     public void ResizeKeepsTheGridScaleAndAnchor()
     {
         using var host = new Host();
-        host.Read();
-        var main = host.Attach();
+        var main = host.Ready();
         main.Answer(Move("nativeMove", 100, 400));
         main.Answer("{\"type\":\"nativeResize\",\"height\":932,\"scale\":0.75,\"rasterPanels\":true}");
         Assert.Equal("100,516 412x700", main.Bounds());
@@ -174,7 +173,7 @@ public class PlayerTests
         Assert.Equal("Panel no válido.", main.Error("{\"type\":\"nativeResize\",\"height\":484,\"playlistOffset\":250}"));
         Assert.Equal("Tamaño no válido.", main.Error("{\"type\":\"nativeResize\",\"height\":100}"));
         Assert.Equal("Escala no válida.", main.Error("{\"type\":\"nativeResize\",\"height\":234,\"scale\":2}"));
-        main.Answer("{\"type\":\"nativePlaylistLayout\",\"detached\":true,\"visible\":true,\"height\":464}");
+        main.Answer(ShowPlaylist);
         var playlist = host.Attach("&playlist=1");
         playlist.Answer("{\"type\":\"nativeResize\",\"height\":480,\"scale\":0.5}");
         Assert.Equal("275x240", playlist.Bounds().Split(' ')[1]);
@@ -186,18 +185,17 @@ public class PlayerTests
     public void PanelsOpenHideDockAndFollowTheMainWindow()
     {
         using var host = new Host();
-        host.Read();
-        var main = host.Attach();
+        var main = host.Ready();
         main.Answer(Move("nativeMove", 700, 136));
         main.Answer("{\"type\":\"nativeResize\",\"height\":234,\"playlistOffset\":0}");
-        main.Answer("{\"type\":\"nativePlaylistLayout\",\"detached\":true,\"visible\":true,\"height\":464}");
+        main.Answer(ShowPlaylist);
         main.Answer("{\"type\":\"nativeEqualizerLayout\",\"detached\":true,\"visible\":true,\"height\":234}");
         Assert.Equal("700,136 549x464", main.Bounds("nativePlaylistBounds"));
         Assert.Equal("700,834 549x234", main.Bounds("nativeEqualizerBounds"));
         Assert.Equal("Panel no válido.", main.Error("{\"type\":\"nativeEqualizerLayout\",\"detached\":true,\"visible\":true,\"height\":240}"));
         var playlist = host.Attach("&playlist=1");
         var equalizer = host.Attach("&equalizer=1");
-        Assert.Equal("Control reservado al reproductor principal.", playlist.Error("{\"type\":\"nativePlaylistLayout\",\"detached\":true,\"visible\":true,\"height\":464}"));
+        Assert.Equal("Control reservado al reproductor principal.", playlist.Error(ShowPlaylist));
         playlist.Answer(Move("nativePlaylistMove", 140, 610));
         Assert.Equal("{\"docked\":true,\"side\":\"left\"}", playlist.Answer("{\"type\":\"nativePlaylistDock\"}").ToJsonString());
         equalizer.Answer(Move("nativeEqualizerMove", 160, 1070));
@@ -217,7 +215,7 @@ public class PlayerTests
         Assert.Equal("{\"docked\":false,\"side\":\"floating\"}", playlist.Answer("{\"type\":\"nativePlaylistDock\"}").ToJsonString());
         main.Answer("{\"type\":\"nativePlaylistLayout\",\"detached\":false,\"visible\":true,\"height\":464}");
         Assert.False((bool)playlist.Answer("{\"type\":\"nativeBounds\"}")["visible"]);
-        main.Answer("{\"type\":\"nativePlaylistLayout\",\"detached\":true,\"visible\":true,\"height\":464}");
+        main.Answer(ShowPlaylist);
         Assert.True((bool)playlist.Answer("{\"type\":\"nativeBounds\"}")["visible"]);
     }
 
@@ -225,8 +223,7 @@ public class PlayerTests
     public void PickSendsTheChosenFilesToTheParentOrCancels()
     {
         using var host = new Host();
-        host.Read();
-        var main = host.Attach();
+        var main = host.Ready();
         var folder = Directory.CreateTempSubdirectory().FullName;
         var files = new[] { Path.Combine(folder, "a.mp3"), Path.Combine(folder, "b c.mp3") };
         foreach (var file in files) File.WriteAllText(file, "");

@@ -54,6 +54,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
+        private static readonly object gate = new object();
         private static TcpListener listener;
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
@@ -61,7 +62,7 @@ namespace Microsoft.Web.WebView2.Core
             if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
             var port = Regex.Match(options?.AdditionalBrowserArguments ?? "", @"--remote-debugging-port=(\d+)");
             // One listener serves every window of the process, whichever environment opened it.
-            lock (typeof(CoreWebView2Environment)) {
+            lock (gate) {
                 if (port.Success && listener == null) {
                     listener = new TcpListener(IPAddress.Loopback, int.Parse(port.Groups[1].Value));
                     listener.Start();
@@ -142,28 +143,26 @@ namespace Microsoft.Web.WebView2.Core
 
         internal static void Attach(TcpClient client)
         {
-            using (client) {
-                var stream = client.GetStream();
+            CoreWebView2 view = null;
+            var stream = client.GetStream();
+            var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+            try {
                 var reader = new StreamReader(stream, new UTF8Encoding(false));
-                var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
                 var url = reader.ReadLine();
-                CoreWebView2 view;
                 lock (open) {
                     view = open.Find(candidate => candidate.document != null && candidate.document == url);
-                    if (view == null) return;
-                    view.pages.Add(writer);
+                    view?.pages.Add(writer);
                 }
-                try {
-                    string line;
-                    while ((line = reader.ReadLine()) != null) {
-                        var message = new CoreWebView2WebMessageReceivedEventArgs { Source = url, WebMessageAsJson = line };
-                        view.control.BeginInvoke(new Action(() => view.WebMessageReceived?.Invoke(view, message)));
-                    }
-                } catch (Exception) {
-                    // The page went away, or its window was closed.
-                } finally {
-                    lock (open) view.pages.Remove(writer);
+                string line;
+                while (view != null && (line = reader.ReadLine()) != null) {
+                    var message = new CoreWebView2WebMessageReceivedEventArgs { Source = url, WebMessageAsJson = line };
+                    view.control.BeginInvoke(new Action(() => view.WebMessageReceived?.Invoke(view, message)));
                 }
+            } catch (Exception) {
+                // The page went away, or its window was closed.
+            } finally {
+                if (view != null) lock (open) view.pages.Remove(writer);
+                client.Close();
             }
         }
     }
