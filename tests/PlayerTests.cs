@@ -11,7 +11,7 @@ using Xunit;
 
 // Each test starts Player.exe under mono as the parent program does, speaking JSON lines on its
 // stdin and stdout, and plays the page over the WebView2 stand-in's page channel. The README runs
-// them under xvfb-run with a window manager, which minimising needs.
+// them under xvfb-run; the minimise test starts a window manager of its own.
 public class PlayerTests
 {
     private const string Url = "https://milelix.local/music-native.html?tab=7";

@@ -116,10 +116,10 @@ namespace Microsoft.Web.WebView2.Core
                 NavigationStarting?.Invoke(this, starting);
                 if (starting.Cancel) return;
                 Uri url; string folder = null;
-                var status = !Uri.TryCreate(uri, UriKind.Absolute, out url) || !folders.TryGetValue(url.Host, out folder) ? CoreWebView2WebErrorStatus.HostNameNotResolved
-                    : File.Exists(Path.Combine(folder, Uri.UnescapeDataString(url.AbsolutePath.TrimStart('/')))) ? (CoreWebView2WebErrorStatus?)null : CoreWebView2WebErrorStatus.Unknown;
-                lock (open) document = status == null ? uri : null;
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = status == null, WebErrorStatus = status ?? CoreWebView2WebErrorStatus.Unknown });
+                var mapped = Uri.TryCreate(uri, UriKind.Absolute, out url) && folders.TryGetValue(url.Host, out folder);
+                var found = mapped && File.Exists(Path.Combine(folder, Uri.UnescapeDataString(url.AbsolutePath.TrimStart('/'))));
+                lock (open) document = found ? uri : null;
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = found, WebErrorStatus = mapped ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.HostNameNotResolved });
             }));
         }
 
