@@ -166,6 +166,8 @@ internal class Player : Form
                 catch (Exception error) { if (message != null && message.ContainsKey("id")) view.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { id = message["id"], error = error.Message })); else Emit(new { type = "notice", text = error.Message }); }
             };
             view.CoreWebView2.NavigationCompleted += (s, e) => {
+                // A navigation cancelled above keeps the loaded page, so it is not a failure.
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 if (!e.IsSuccess) { Emit(new { type = "fatal", text = "No se pudo cargar el reproductor: " + e.WebErrorStatus }); exiting = true; Close(); }
                 else if (!PanelOnly) Emit(new { type = "ready", width = Width, height = Height, handle = Handle.ToInt64(), popup = FormBorderStyle == FormBorderStyle.None });
             };

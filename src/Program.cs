@@ -121,8 +121,10 @@ internal sealed class Player : Form
             };
             view.CoreWebView2.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs e)
             {
-                // A page that fails to load is fatal. Only the main window reports ready, with its
-                // native handle, to the parent.
+                // A page that fails to load is fatal, but a navigation cancelled by the starting
+                // handler leaves the loaded page in place. Only the main window reports ready, with
+                // its native handle, to the parent.
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 if (!e.IsSuccess) { Emit(new { type = "fatal", message = "No se pudo cargar el reproductor: " + e.WebErrorStatus }); exiting = true; Close(); }
                 else if (!playlistOnly) Emit(new { type = "ready", width = Width, height = Height, window = Handle.ToInt64(), borderless = FormBorderStyle == FormBorderStyle.None });
             };

@@ -84,6 +84,12 @@ public class PlayerTests
         using (var host = new Host()) {
             var ready = host.Read();
             Assert.Equal("{\"type\":\"ready\",\"width\":549,\"height\":923,\"handle\":" + ready["handle"] + ",\"popup\":true}", ready.ToJsonString());
+            // A navigation away is cancelled, and the player stays with its page.
+            var page = host.Attach();
+            page.Send("https://milelix.local/elsewhere.html");
+            Assert.NotNull(page.Answer("{\"type\":\"nativeFeatures\"}"));
+            host.Write("{\"window\":\"exit\"}");
+            Assert.True(host.Exited());
         }
         using (var host = new Host(Directory.CreateTempSubdirectory().FullName, Path.Combine(Path.GetTempPath(), "player-profile"), "7")) {
             Assert.StartsWith("{\"type\":\"fatal\",\"text\":\"No se pudo cargar el reproductor: ", host.Read().ToJsonString());

@@ -2,8 +2,9 @@
 // not exist. It holds only the members that src/Player.cs calls. It paints no page and runs no script:
 // Navigate succeeds when the URL names a file in a mapped folder. The page's side of the web-message
 // channel is a TCP socket on 127.0.0.1 at the port of --remote-debugging-port: a client's first line
-// is the URL of the document it attaches to, each later line is a message that page posts, and each
-// PostWebMessageAsJson to that document is written back to it as one line.
+// is the URL of the document it attaches to, each later line is a message that page posts (or, when
+// it is a URL, a navigation that page starts), and each PostWebMessageAsJson to that document is
+// written back to it as one line.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +41,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved }
+    public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved, OperationCanceled }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -114,7 +115,7 @@ namespace Microsoft.Web.WebView2.Core
             control.BeginInvoke(new Action(() => {
                 var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
                 NavigationStarting?.Invoke(this, starting);
-                if (starting.Cancel) return;
+                if (starting.Cancel) { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }); return; }
                 Uri url; string folder = null;
                 var mapped = Uri.TryCreate(uri, UriKind.Absolute, out url) && folders.TryGetValue(url.Host, out folder);
                 var found = mapped && File.Exists(Path.Combine(folder, Uri.UnescapeDataString(url.AbsolutePath.TrimStart('/'))));
@@ -155,6 +156,7 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 string line;
                 while (view != null && (line = reader.ReadLine()) != null) {
+                    if (Regex.IsMatch(line, "^[A-Za-z][A-Za-z0-9+.-]*:")) { view.Navigate(line); continue; }
                     var message = new CoreWebView2WebMessageReceivedEventArgs { Source = url, WebMessageAsJson = line };
                     view.control.BeginInvoke(new Action(() => view.WebMessageReceived?.Invoke(view, message)));
                 }
