@@ -40,7 +40,7 @@ internal class Player : Form
         int child = ++owner.sequence;
         // Each entry remembers which window asked and the page's own id, so the reply can be
         // routed back and relabelled.
-        owner.responses[child] = Tuple.Create<Player, object>(this, id);
+        owner.responses[child] = Tuple.Create(this, id);
         if (importing) owner.Emit(new { type = "import", id = child, files = files });
         else owner.Emit(new { type = "request", id = child, body = body });
     }
@@ -80,11 +80,10 @@ internal class Player : Form
         // Snapping tolerance is 24 pixels. The equalizer docks under the 234-high section, and the
         // playlist docks with its bottom at mainTop.
         if (Math.Abs(panel.Left - Left) <= 24 && Math.Abs(eq ? panel.Top - (mainTop + Pixels(234)) : panel.Bottom - mainTop) <= 24) return eq ? "bottom" : "top";
-        var aboveTop = mainTop;
         Player side = eq ? playlistWindow : equalizerWindow;
         var sideName = eq ? playlistSide : equalizerSide;
         foreach (var horizontalSide in new[] { "left", "right" }) {
-            aboveTop = mainTop;
+            var aboveTop = mainTop;
             // On a side, the equalizer is expected below a visible playlist docked on that same
             // side.
             if (eq && side != null && side.Visible && sideName == horizontalSide) aboveTop = side.Bottom;
@@ -136,10 +135,9 @@ internal class Player : Form
 
     private async Task Initialize()
     {
-        var options = new CoreWebView2EnvironmentOptions(null, null, null, false, null);
-        var port = 0;
+        var options = new CoreWebView2EnvironmentOptions();
         // The debugging port is set only when the variable parses to a port from 1024 to 65535.
-        if (int.TryParse(Environment.GetEnvironmentVariable("MILELIX_TEST_CDP"), out port) && port >= 1024 && port <= 65535) options.AdditionalBrowserArguments = "--remote-debugging-port=" + port;
+        if (int.TryParse(Environment.GetEnvironmentVariable("MILELIX_TEST_CDP"), out var port) && port >= 1024 && port <= 65535) options.AdditionalBrowserArguments = "--remote-debugging-port=" + port;
         if (Environment.GetEnvironmentVariable("MILELIX_TEST_DPR") == "2") options.AdditionalBrowserArguments += " --force-device-scale-factor=2";
         try {
             var environment = await CoreWebView2Environment.CreateAsync(null, profile, options);
@@ -174,7 +172,7 @@ internal class Player : Form
             view.CoreWebView2.Navigate(DocumentUrl);
             // Only the main window reads stdin. Panels reach the parent through Forward on the
             // owner.
-            if (!PanelOnly) await Task.Run(new Action(() => {
+            if (!PanelOnly) await Task.Run(() => {
                 string line;
                 while ((line = Console.ReadLine()) != null) {
                     // Lines longer than the serializer's 1048576 limit are skipped rather than
@@ -187,7 +185,7 @@ internal class Player : Form
                 }
                 // When stdin ends, the parent is treated as gone and the whole host closes.
                 BeginInvoke(new Action(() => { exiting = true; Close(); }));
-            }));
+            });
         } catch (Exception error) { Emit(new { type = "fatal", text = "WebView2 no disponible: " + error.Message }); exiting = true; Close(); }
     }
 
@@ -293,7 +291,7 @@ internal class Player : Form
             case "nativeBounds": Reply(id, new { version = 1, kind = "popup", x = Left, y = Top, width = Width, height = Height, handle = Handle.ToInt64(), visible = Visible, state = WindowState.ToString() }); return;
             case "nativeResize": {
                 var height = Convert.ToInt32(body["height"]);
-                var history = body.ContainsKey("history") ? Convert.ToBoolean(body["history"]) : false;
+                var history = body.ContainsKey("history") && Convert.ToBoolean(body["history"]);
                 if (PanelOnly && history) throw new Exception("Panel reservado al reproductor principal.");
                 var scale = body.ContainsKey("scale") ? Convert.ToDouble(body["scale"]) : 1;
                 if (scale != 1 && scale != 0.75 && scale != 1.25 && scale != 0.5) throw new Exception("Escala no válida.");
