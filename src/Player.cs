@@ -175,9 +175,8 @@ internal class Player : Form
             if (!PanelOnly) await Task.Run(() => {
                 string line;
                 while ((line = Console.ReadLine()) != null) {
-                    // Lines longer than the serializer's 1048576 limit are skipped rather than
-                    // parsed.
-                    if (line.Length > 1048576) continue;
+                    // Lines longer than the serializer's limit are skipped rather than parsed.
+                    if (line.Length > json.MaxJsonLength) continue;
                     var data = line;
                     // Stdin is read on a worker thread, and each line is marshalled to the UI
                     // thread before it touches forms.
