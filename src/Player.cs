@@ -25,7 +25,7 @@ internal class Player : Form
     private string playlistSide = "floating", equalizerSide = "floating";
     private bool playlistDragging, equalizerDragging;
     private int sequence;
-    private readonly Dictionary<int, Tuple<Player, object>> responses = new Dictionary<int, Tuple<Player, object>>();
+    private readonly Dictionary<int, Tuple<Player, object>> pending = new Dictionary<int, Tuple<Player, object>>();
     private int playlistOffset = 464;
     private double playerScale = 1;
     private bool PanelOnly => playlistOnly || equalizerOnly;
@@ -37,12 +37,12 @@ internal class Player : Form
     {
         // The counter and pending map live on the owner, so requests from panel windows share one
         // id space with the main window, and only the main window's stdin loop resolves them.
-        int child = ++owner.sequence;
+        int request = ++owner.sequence;
         // Each entry remembers which window asked and the page's own id, so the reply can be
         // routed back and relabelled.
-        owner.responses[child] = Tuple.Create(this, id);
-        if (importing) owner.Emit(new { type = "import", id = child, files = files });
-        else owner.Emit(new { type = "request", id = child, body = body });
+        owner.pending[request] = Tuple.Create(this, id);
+        if (importing) owner.Emit(new { type = "import", id = request, files = files });
+        else owner.Emit(new { type = "request", id = request, body = body });
     }
 
     private static bool ValidPlaylistHeight(int height)
@@ -80,13 +80,13 @@ internal class Player : Form
         // Snapping tolerance is 24 pixels. The equalizer docks under the 234-high section, and the
         // playlist docks with its bottom at mainTop.
         if (Math.Abs(panel.Left - Left) <= 24 && Math.Abs(eq ? panel.Top - (mainTop + Pixels(234)) : panel.Bottom - mainTop) <= 24) return eq ? "bottom" : "top";
-        Player side = eq ? playlistWindow : equalizerWindow;
-        var sideName = eq ? playlistSide : equalizerSide;
+        Player otherPanel = eq ? playlistWindow : equalizerWindow;
+        var otherSide = eq ? playlistSide : equalizerSide;
         foreach (var horizontalSide in new[] { "left", "right" }) {
             var aboveTop = mainTop;
             // On a side, the equalizer is expected below a visible playlist docked on that same
             // side.
-            if (eq && side != null && side.Visible && sideName == horizontalSide) aboveTop = side.Bottom;
+            if (eq && otherPanel != null && otherPanel.Visible && otherSide == horizontalSide) aboveTop = otherPanel.Bottom;
             if (Math.Abs(panel.Top - aboveTop) <= 24 && Math.Abs(horizontalSide == "left" ? panel.Right - Left : panel.Left - Right) <= 24) return horizontalSide;
         }
         return "floating";
@@ -198,12 +198,12 @@ internal class Player : Form
                 else if (operation == "exit") { exiting = true; Close(); }
                 return;
             }
-            var child = message.ContainsKey("id") ? Convert.ToInt32(message["id"]) : 0;
+            var request = message.ContainsKey("id") ? Convert.ToInt32(message["id"]) : 0;
             Tuple<Player, object> target;
             // An entry is used once and then removed. Replies with unknown ids, or with no id
             // (treated as 0), are dropped.
-            if (responses.TryGetValue(child, out target)) {
-                responses.Remove(child);
+            if (pending.TryGetValue(request, out target)) {
+                pending.Remove(request);
                 message["id"] = target.Item2;
                 // If the requesting panel was disposed meanwhile, the reply is discarded.
                 if (!target.Item1.IsDisposed) target.Item1.view.CoreWebView2.PostWebMessageAsJson(json.Serialize(message));
@@ -296,7 +296,7 @@ internal class Player : Form
                 if (scale != 1 && scale != 0.75 && scale != 1.25 && scale != 0.5) throw new Exception("Escala no válida.");
                 // This is taken with the old scale and old offset before either changes, because
                 // the anchoring below needs where the main section sat before the resize.
-                var rasterLogicalHeight = Pixels(playlistOffset);
+                var previousScaledOffset = Pixels(playlistOffset);
                 // A panel resize only changes its own scale and size, then asks the owner to
                 // realign it.
                 if (PanelOnly) { if (equalizerOnly ? height != 234 : !ValidPlaylistHeight(height)) throw new Exception("Altura no válida."); playerScale = scale; ClientSize = new Size(Pixels(549), Pixels(height)); owner.AlignDockedPanels(); Reply(id, new { ok = true }); return; }
@@ -313,7 +313,7 @@ internal class Player : Form
                 var rasterHeight = body.ContainsKey("rasterPanels") && Convert.ToBoolean(body["rasterPanels"]) ? Pixels(234) + Pixels(requestedPlaylistOffset) + (height == 234 + requestedPlaylistOffset ? 0 : height == 468 + requestedPlaylistOffset ? Pixels(234) : Pixels(225)) : Pixels(height);
                 // By default the top moves by the old minus the new scaled offset, so the main
                 // section stays put on screen while the playlist above it grows or shrinks.
-                var top = body.ContainsKey("anchorMain") && !Convert.ToBoolean(body["anchorMain"]) ? Top : Top + rasterLogicalHeight - Pixels(requestedPlaylistOffset);
+                var top = body.ContainsKey("anchorMain") && !Convert.ToBoolean(body["anchorMain"]) ? Top : Top + previousScaledOffset - Pixels(requestedPlaylistOffset);
                 playlistOffset = requestedPlaylistOffset;
                 // The history view widens the window from 549 to 909 before scaling.
                 SetBounds(Left, top, Pixels(history ? 909 : 549), rasterHeight);
